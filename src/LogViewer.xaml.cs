@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Linq;
+using System.Text;
+
+namespace QuaveZo
+{
+    public partial class LogViewer : Window
+    {
+        private string logFilePath = null!;
+        private string currentFilter = "全部";
+
+        public LogViewer()
+        {
+            InitializeComponent();
+            // Must build the same path as Logger.LogFilePath, or the viewer will read a different
+            // file.
+            logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.log");
+            LoadLogContent();
+        }
+
+        private void LoadLogContent()
+        {
+            try
+            {
+                if (File.Exists(logFilePath))
+                {
+                    var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                    ApplyFilter(content);
+                    // The count includes blank lines and the empty piece after the final newline,
+                    // so it is one more than the number of entries and ignores the filter.
+                    StatusTextBlock.Text = $"日志文件已加载，共 {content.Split('\n').Length} 行";
+                }
+                else
+                {
+                    LogTextBox.Text = "日志文件不存在";
+                    StatusTextBlock.Text = "日志文件不存在";
+                }
+            }
+            catch (Exception ex)
+            {
+                LogTextBox.Text = $"加载日志文件失败: {ex.Message}";
+                StatusTextBlock.Text = "加载失败";
+            }
+        }
+
+        private void ApplyFilter(string content)
+        {
+            if (string.IsNullOrEmpty(content))
+            {
+                LogTextBox.Text = "";
+                return;
+            }
+
+            // Splitting on '\n' leaves a trailing '\r' from Environment.NewLine on each line;
+            // Contains checks are not affected.
+            var lines = content.Split('\n');
+            var filteredLines = lines.Where(line =>
+            {
+                // Blank lines are dropped under every filter, including "全部".
+                if (string.IsNullOrWhiteSpace(line)) return false;
+
+                // The keys must match the ComboBoxItem Content strings in the XAML exactly; any
+                // other text falls through to showing everything.
+                return currentFilter switch
+                {
+                    "错误" => line.Contains("[ERROR]"),
+                    "警告" => line.Contains("[WARN]"),
+                    "信息" => line.Contains("[INFO]") && !line.Contains("[ERROR]") && !line.Contains("[WARN]"),
+                    "调试" => line.Contains("[DEBUG]"),
+                    _ => true // "全部"
+                };
+            }).ToArray();
+
+            LogTextBox.Text = string.Join("\n", filteredLines);
+        }
+
+        private void RefreshButton_Click(object sender, RoutedEventArgs e)
+        {
+            LoadLogContent();
+        }
+
+        private void ClearButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (MessageBox.Show("确定要清空日志文件吗？", "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            {
+                try
+                {
+                    // Truncates the file instead of deleting it, so Logger's next append goes on
+                    // writing to the same path.
+                    File.WriteAllText(logFilePath, "", Encoding.UTF8);
+                    LogTextBox.Text = "日志文件已清空";
+                    StatusTextBlock.Text = "日志文件已清空";
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"清空日志文件失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
+        }
+
+        private void OpenLogFileButton_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (File.Exists(logFilePath))
+                {
+                    // Opens a snapshot in Notepad; entries written after this point are not shown
+                    // until the file is reopened.
+                    System.Diagnostics.Process.Start("notepad.exe", logFilePath);
+                }
+                else
+                {
+                    MessageBox.Show("日志文件不存在", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"打开日志文件失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        /// <summary>
+        /// The XAML wires SelectionChanged to LevelFilterComboBox_SelectionChanged, not to this
+        /// handler.
+        /// </summary>
+        private void LogLevelComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (LogLevelComboBox.SelectedItem is ComboBoxItem selectedItem)
+            {
+                currentFilter = selectedItem.Content?.ToString() ?? "全部";
+                
+                // 重新加载并过滤日志内容
+                if (File.Exists(logFilePath))
+                {
+                    var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                    ApplyFilter(content);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Re-reads the whole file on every change so the filter always runs on current content.
+        /// This can fire during InitializeComponent, before logFilePath is set.
+        /// </summary>
+        public void LevelFilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (LogLevelComboBox.SelectedItem is ComboBoxItem selectedItem)
+            {
+                currentFilter = selectedItem.Content?.ToString() ?? "全部";
+                if (File.Exists(logFilePath))
+                {
+                    var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                    ApplyFilter(content);
+                }
+            }
+        }
+
+        public void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+        }
+
+        public void ExportButton_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        public void LogDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+        }
+    }
+}
