@@ -140,7 +140,7 @@ namespace QuaveZo
             }
         }
 
-        private static void DownloadUpdate(string? downloadUrl)
+        internal static void DownloadUpdate(string? downloadUrl)
         {
             try
             {

@@ -1,0 +1,8 @@
+namespace QuaveZo
+{
+    public enum SearchMode
+    {
+        LocalFile,
+        Web
+    }
+}
