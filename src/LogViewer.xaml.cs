@@ -11,6 +11,7 @@ namespace QuaveZo
     {
         private string logFilePath = null!;
         private string currentFilter = "全部";
+        private string searchText = "";
 
         public LogViewer()
         {
@@ -29,9 +30,10 @@ namespace QuaveZo
                 {
                     var content = File.ReadAllText(logFilePath, Encoding.UTF8);
                     ApplyFilter(content);
-                    // The count includes blank lines and the empty piece after the final newline,
-                    // so it is one more than the number of entries and ignores the filter.
-                    StatusTextBlock.Text = $"日志文件已加载，共 {content.Split('\n').Length} 行";
+                    // Counts the file's lines, blank ones included, whatever the filter shows; the
+                    // empty piece after the final newline is not a line.
+                    var lineCount = content.Split('\n').Length - (content.Length == 0 || content.EndsWith('\n') ? 1 : 0);
+                    StatusTextBlock.Text = $"日志文件已加载，共 {lineCount} 行";
                 }
                 else
                 {
@@ -51,6 +53,7 @@ namespace QuaveZo
             if (string.IsNullOrEmpty(content))
             {
                 LogTextBox.Text = "";
+                LogCountTextBlock.Text = "显示 0 条";
                 return;
             }
 
@@ -61,6 +64,7 @@ namespace QuaveZo
             {
                 // Blank lines are dropped under every filter, including "全部".
                 if (string.IsNullOrWhiteSpace(line)) return false;
+                if (searchText.Length > 0 && !line.Contains(searchText, StringComparison.OrdinalIgnoreCase)) return false;
 
                 // The keys must match the ComboBoxItem Content strings in the XAML exactly; any
                 // other text falls through to showing everything.
@@ -75,6 +79,7 @@ namespace QuaveZo
             }).ToArray();
 
             LogTextBox.Text = string.Join("\n", filteredLines);
+            LogCountTextBlock.Text = $"显示 {filteredLines.Length} 条";
         }
 
         private void RefreshButton_Click(object sender, RoutedEventArgs e)
@@ -160,10 +165,34 @@ namespace QuaveZo
 
         public void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            searchText = SearchTextBox.Text;
+            if (File.Exists(logFilePath))
+            {
+                var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                ApplyFilter(content);
+            }
         }
 
         public void ExportButton_Click(object sender, RoutedEventArgs e)
         {
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "日志文件 (*.log)|*.log|文本文件 (*.txt)|*.txt",
+                FileName = $"app_{DateTime.Now:yyyyMMdd_HHmmss}.log"
+            };
+            if (dialog.ShowDialog() == true)
+            {
+                try
+                {
+                    // 导出当前显示的（已过滤的）日志行
+                    File.WriteAllText(dialog.FileName, LogTextBox.Text, Encoding.UTF8);
+                    MessageBox.Show($"日志已导出到: {dialog.FileName}", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"导出日志失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
         }
 
         public void LogDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
