@@ -20,8 +20,8 @@ namespace QuaveZo
 
     public class UpdateChecker
     {
-        // 服务器端地址
-        private const string UPDATE_URL = "https://updates.example/APP/sousuo/update.json";
+        // 服务器端地址；QUAVEZO_SERVER（如 http://127.0.0.1:5080）设置时替换其中的协议和主机
+        private static string UPDATE_URL => (Environment.GetEnvironmentVariable("QUAVEZO_SERVER") ?? "https://updates.example") + "/APP/sousuo/update.json";
 
         public static async Task CheckForUpdatesAsync(bool showNoUpdateMessage = false)
         {

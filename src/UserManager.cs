@@ -15,6 +15,8 @@ namespace QuaveZo
         private string _userFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "user.json");
         private string? _machineCode;
         private System.Timers.Timer? _heartbeatTimer;
+        // 服务器端地址；QUAVEZO_SERVER（如 http://127.0.0.1:5080）设置时替换其中的协议和主机
+        private static string Server => Environment.GetEnvironmentVariable("QUAVEZO_SERVER") ?? "https://www.searchtool.example";
 
         public static UserManager Instance => _instance ??= new UserManager();
 
@@ -43,7 +45,7 @@ namespace QuaveZo
                     device_name = Environment.OSVersion.ToString()
                 };
                 var content = new StringContent(JsonSerializer.Serialize(loginData), System.Text.Encoding.UTF8, "application/json");
-                var response = await client.PostAsync("https://www.searchtool.example/api/login", content);
+                var response = await client.PostAsync($"{Server}/api/login", content);
                 var result = await response.Content.ReadAsStringAsync();
                 
                 using var doc = JsonDocument.Parse(result);
@@ -79,7 +81,7 @@ namespace QuaveZo
                 {
                     var vipQueryData = new { user_id = CurrentUser.UserId.ToString() };
                     var vipContent = new StringContent(JsonSerializer.Serialize(vipQueryData), System.Text.Encoding.UTF8, "application/json");
-                    var vipResponse = await client.PostAsync("https://www.searchtool.example/api/user-verify-api.php?act=query_vip_records", vipContent);
+                    var vipResponse = await client.PostAsync($"{Server}/api/user-verify-api.php?act=query_vip_records", vipContent);
                     var vipResult = await vipResponse.Content.ReadAsStringAsync();
                     using var vipDoc = JsonDocument.Parse(vipResult);
                     var vipRoot = vipDoc.RootElement;
@@ -123,7 +125,7 @@ namespace QuaveZo
                 client.DefaultRequestHeaders.Add("Authorization", $"Bearer {CurrentUser.Token}");
                 var data = new { device_id = GetMachineCode() };
                 var content = new StringContent(JsonSerializer.Serialize(data), System.Text.Encoding.UTF8, "application/json");
-                await client.PostAsync("https://www.searchtool.example/api/online/logout", content);
+                await client.PostAsync($"{Server}/api/online/logout", content);
             }
             catch { /* 忽略网络异常 */ }
         }
@@ -191,7 +193,7 @@ namespace QuaveZo
                     device_name = Environment.OSVersion.ToString()
                 };
                 var content = new StringContent(JsonSerializer.Serialize(data), System.Text.Encoding.UTF8, "application/json");
-                var response = await client.PostAsync("https://www.searchtool.example/api/online/heartbeat", content);
+                var response = await client.PostAsync($"{Server}/api/online/heartbeat", content);
                 var result = await response.Content.ReadAsStringAsync();
                 using var doc = JsonDocument.Parse(result);
                 var root = doc.RootElement;
