@@ -28,7 +28,10 @@ namespace QuaveZo
             {
                 if (File.Exists(logFilePath))
                 {
-                    var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                    // Shares write access, so Logger's appends from other threads neither fail nor
+                    // make this read fail with a sharing violation.
+                    using var reader = new StreamReader(new FileStream(logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
+                    var content = reader.ReadToEnd();
                     ApplyFilter(content);
                     // Counts the file's lines, blank ones included, whatever the filter shows; the
                     // empty piece after the final newline is not a line.
@@ -140,7 +143,8 @@ namespace QuaveZo
                 // 重新加载并过滤日志内容
                 if (File.Exists(logFilePath))
                 {
-                    var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                    using var reader = new StreamReader(new FileStream(logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
+                    var content = reader.ReadToEnd();
                     ApplyFilter(content);
                 }
             }
@@ -157,7 +161,8 @@ namespace QuaveZo
                 currentFilter = selectedItem.Content?.ToString() ?? "全部";
                 if (File.Exists(logFilePath))
                 {
-                    var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                    using var reader = new StreamReader(new FileStream(logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
+                    var content = reader.ReadToEnd();
                     ApplyFilter(content);
                 }
             }
@@ -168,7 +173,8 @@ namespace QuaveZo
             searchText = SearchTextBox.Text;
             if (File.Exists(logFilePath))
             {
-                var content = File.ReadAllText(logFilePath, Encoding.UTF8);
+                using var reader = new StreamReader(new FileStream(logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
+                var content = reader.ReadToEnd();
                 ApplyFilter(content);
             }
         }
